@@ -58,7 +58,7 @@ namespace Pellaza.Service
                 }
 
                 // Handle one request at a time
-                var context = await _listener.GetContextAsync();
+                var context = await _listener.GetContextAsync().WaitAsync(stoppingToken);
                 var response = context.Response;
                 
                 response.Headers.Add("Access-Control-Allow-Origin", "*");
