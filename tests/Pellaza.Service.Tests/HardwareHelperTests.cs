@@ -1,0 +1,34 @@
+using Xunit;
+
+namespace Pellaza.Service.Tests
+{
+    [CollectionDefinition(nameof(HardwareHelperTests), DisableParallelization = true)]
+    public class HardwareHelperCollection { }
+
+    // Sets the variables that the WMI stand-in answers from, so no other test runs beside it.
+    [Collection(nameof(HardwareHelperTests))]
+    public class HardwareHelperTests
+    {
+        [Theory]
+        [InlineData("SN-1", "BOARD-1", "UUID-1", "BIOS-SN-1")]
+        [InlineData("To be filled by o.e.m.", "BOARD-1", "UUID-1", "MB-BOARD-1")]
+        [InlineData(null, null, "1234", "UUID-1234")]
+        [InlineData(null, null, null, null)]
+        public void HardwareIdTakesBiosThenBaseboardThenUuid(string? bios, string? board, string? uuid, string? expected)
+        {
+            Environment.SetEnvironmentVariable("Win32_BIOS_SerialNumber", bios);
+            Environment.SetEnvironmentVariable("Win32_BaseBoard_SerialNumber", board);
+            Environment.SetEnvironmentVariable("Win32_ComputerSystemProduct_UUID", uuid);
+            try
+            {
+                Assert.Equal(expected ?? "WIN-UNKNOWN-" + Environment.MachineName, HardwareHelper.GetHardwareId());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("Win32_BIOS_SerialNumber", null);
+                Environment.SetEnvironmentVariable("Win32_BaseBoard_SerialNumber", null);
+                Environment.SetEnvironmentVariable("Win32_ComputerSystemProduct_UUID", null);
+            }
+        }
+    }
+}

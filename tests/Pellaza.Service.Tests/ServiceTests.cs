@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Pellaza.Service.Tests
+{
+    // Starts the built service as Program.cs joins it, with its own radio and its own device key folder.
+    public class ServiceTests
+    {
+        private readonly string _dataHome = Directory.CreateTempSubdirectory().FullName;
+
+        private async Task<(HttpResponseMessage Response, JObject Report)> RequestReport(string networks = "", string connected = "")
+        {
+            var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Pellaza.Service.dll"));
+            start.Environment["WIFI_NETWORKS"] = networks;
+            start.Environment["WIFI_CONNECTED"] = connected;
+            start.Environment["XDG_DATA_HOME"] = _dataHome;
+            using var service = Process.Start(start)!;
+            try
+            {
+                using var client = new HttpClient();
+                for (var attempt = 0; ; attempt++)
+                {
+                    try
+                    {
+                        var response = await client.GetAsync("http://localhost:12180/");
+                        return (response, JObject.Parse(await response.Content.ReadAsStringAsync()));
+                    }
+                    catch (HttpRequestException) when (attempt < 100)
+                    {
+                        await Task.Delay(200);
+                    }
+                }
+            }
+            finally
+            {
+                // Past the worker's pause after a request, so it is waiting for the next one when told to stop.
+                await Task.Delay(1500);
+                Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                Assert.True(service.WaitForExit(10000), "the service did not stop");
+            }
+        }
+
+        private static bool SignatureVerifies(JObject report)
+        {
+            var signature = Convert.FromBase64String((string)report["signature"]!);
+            var signed = new JObject(report.Properties().Where(p => p.Name != "signature").OrderBy(p => p.Name));
+            using var key = ECDsa.Create();
+            key.ImportSubjectPublicKeyInfo(Convert.FromBase64String((string)report["public_key"]!), out _);
+            return key.VerifyData(Encoding.UTF8.GetBytes(signed.ToString(Formatting.None)), signature, HashAlgorithmName.SHA256);
+        }
+
+        [Fact]
+        public async Task ReportListsTheTenStrongestNetworksAndIsSigned()
+        {
+            var networks = string.Join(";", Enumerable.Range(1, 12).Select(i => $"Net{i},00:00:00:00:00:{i:D2},-{90 - i * 3}"));
+
+            var (response, report) = await RequestReport(networks, "Net7");
+
+            Assert.Equal(200, (int)response.StatusCode);
+            Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
+            var rssis = report["nearby_networks"]!.Select(n => (int)n["rssi"]!).ToList();
+            Assert.Equal(Enumerable.Range(3, 10).Reverse().Select(i => -(90 - i * 3)), rssis);
+            Assert.Equal("Net7", (string?)report["connected_network"]!["ssid"]);
+            Assert.True(SignatureVerifies(report));
+        }
+
+        [Fact]
+        public async Task DeviceKeyIsKeptAcrossRestartsAndReplacedWhenUnreadable()
+        {
+            var first = (string?)(await RequestReport()).Report["public_key"];
+            Assert.Equal(first, (string?)(await RequestReport()).Report["public_key"]);
+
+            File.WriteAllText(Path.Combine(_dataHome, "Pellaza", "device.key"), "not a key");
+            var replaced = (await RequestReport()).Report;
+
+            Assert.NotEqual(first, (string?)replaced["public_key"]);
+            Assert.True(SignatureVerifies(replaced));
+        }
+    }
+}
