@@ -9,6 +9,13 @@ namespace Pellaza.Service.Tests
     [Collection(nameof(HardwareHelperTests))]
     public class HardwareHelperTests
     {
+        private static void SetWmi(string? bios, string? board, string? uuid)
+        {
+            Environment.SetEnvironmentVariable("Win32_BIOS_SerialNumber", bios);
+            Environment.SetEnvironmentVariable("Win32_BaseBoard_SerialNumber", board);
+            Environment.SetEnvironmentVariable("Win32_ComputerSystemProduct_UUID", uuid);
+        }
+
         [Theory]
         [InlineData("SN-1", "BOARD-1", "UUID-1", "BIOS-SN-1")]
         [InlineData("To be filled by o.e.m.", "BOARD-1", "UUID-1", "MB-BOARD-1")]
@@ -16,18 +23,14 @@ namespace Pellaza.Service.Tests
         [InlineData(null, null, null, null)]
         public void HardwareIdTakesBiosThenBaseboardThenUuid(string? bios, string? board, string? uuid, string? expected)
         {
-            Environment.SetEnvironmentVariable("Win32_BIOS_SerialNumber", bios);
-            Environment.SetEnvironmentVariable("Win32_BaseBoard_SerialNumber", board);
-            Environment.SetEnvironmentVariable("Win32_ComputerSystemProduct_UUID", uuid);
+            SetWmi(bios, board, uuid);
             try
             {
                 Assert.Equal(expected ?? "WIN-UNKNOWN-" + Environment.MachineName, HardwareHelper.GetHardwareId());
             }
             finally
             {
-                Environment.SetEnvironmentVariable("Win32_BIOS_SerialNumber", null);
-                Environment.SetEnvironmentVariable("Win32_BaseBoard_SerialNumber", null);
-                Environment.SetEnvironmentVariable("Win32_ComputerSystemProduct_UUID", null);
+                SetWmi(null, null, null);
             }
         }
     }
