@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
@@ -12,7 +13,7 @@ namespace Pellaza.Service.Tests
     {
         private readonly string _dataHome = Directory.CreateTempSubdirectory().FullName;
 
-        private async Task<(HttpResponseMessage Response, JObject Report)> RequestReport(string networks = "", string connected = "")
+        private async Task<(HttpResponseMessage Response, JObject Report)> RequestReport(string networks = "", string connected = "", bool dropFirst = false)
         {
             var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Pellaza.Service.dll"));
             start.Environment["WIFI_NETWORKS"] = networks;
@@ -22,6 +23,22 @@ namespace Pellaza.Service.Tests
             try
             {
                 using var client = new HttpClient();
+                for (var attempt = 0; dropFirst; attempt++)
+                {
+                    try
+                    {
+                        // A client that sends its request and resets the connection before the answer.
+                        using var dropped = new TcpClient();
+                        await dropped.ConnectAsync("localhost", 12180);
+                        await dropped.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+                        dropped.LingerState = new LingerOption(true, 0);
+                        dropFirst = false;
+                    }
+                    catch (SocketException) when (attempt < 100)
+                    {
+                        await Task.Delay(200);
+                    }
+                }
                 for (var attempt = 0; ; attempt++)
                 {
                     try
@@ -65,6 +82,15 @@ namespace Pellaza.Service.Tests
             var rssis = report["nearby_networks"]!.Select(n => (int)n["rssi"]!).ToList();
             Assert.Equal(Enumerable.Range(3, 10).Reverse().Select(i => -(90 - i * 3)), rssis);
             Assert.Equal("Net7", (string?)report["connected_network"]!["ssid"]);
+            Assert.True(SignatureVerifies(report));
+        }
+
+        [Fact]
+        public async Task ServiceAnswersAfterAClientDropsItsRequest()
+        {
+            var (response, report) = await RequestReport(dropFirst: true);
+
+            Assert.Equal(200, (int)response.StatusCode);
             Assert.True(SignatureVerifies(report));
         }
 

@@ -61,39 +61,51 @@ namespace Pellaza.Service
                 var context = await _listener.GetContextAsync().WaitAsync(stoppingToken);
                 var response = context.Response;
                 
-                response.Headers.Add("Access-Control-Allow-Origin", "*");
-                response.Headers.Add("Access-Control-Allow-Methods", "GET, OPTIONS");
-
-                var payload = new
+                try
                 {
-                    timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                    device_id = HardwareHelper.GetHardwareId(),
-                    connected_network = WifiScanner.GetConnectedNetwork(),
-                    nearby_networks = WifiScanner.GetNearbyNetworks(),
-                    vpn_active = IsVpnActive(),
-                    public_key = SecurityHelper.GetPublicKeyBase64()
-                };
+                    response.Headers.Add("Access-Control-Allow-Origin", "*");
+                    response.Headers.Add("Access-Control-Allow-Methods", "GET, OPTIONS");
 
-                var signature = SecurityHelper.SignPayload(payload);
+                    var payload = new
+                    {
+                        timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                        device_id = HardwareHelper.GetHardwareId(),
+                        connected_network = WifiScanner.GetConnectedNetwork(),
+                        nearby_networks = WifiScanner.GetNearbyNetworks(),
+                        vpn_active = IsVpnActive(),
+                        public_key = SecurityHelper.GetPublicKeyBase64()
+                    };
 
-                var responseObj = new
+                    var signature = SecurityHelper.SignPayload(payload);
+
+                    var responseObj = new
+                    {
+                        timestamp = payload.timestamp,
+                        device_id = payload.device_id,
+                        connected_network = payload.connected_network,
+                        nearby_networks = payload.nearby_networks,
+                        vpn_active = payload.vpn_active,
+                        public_key = payload.public_key,
+                        signature = signature
+                    };
+
+                    var jsonResponse = JsonConvert.SerializeObject(responseObj);
+                    var buffer = Encoding.UTF8.GetBytes(jsonResponse);
+
+                    response.ContentType = "application/json";
+                    response.ContentLength64 = buffer.Length;
+                    await response.OutputStream.WriteAsync(buffer, 0, buffer.Length, stoppingToken);
+                    response.Close();
+                }
+                catch (Exception ex) when (!stoppingToken.IsCancellationRequested)
                 {
-                    timestamp = payload.timestamp,
-                    device_id = payload.device_id,
-                    connected_network = payload.connected_network,
-                    nearby_networks = payload.nearby_networks,
-                    vpn_active = payload.vpn_active,
-                    public_key = payload.public_key,
-                    signature = signature
-                };
-
-                var jsonResponse = JsonConvert.SerializeObject(responseObj);
-                var buffer = Encoding.UTF8.GetBytes(jsonResponse);
-
-                response.ContentType = "application/json";
-                response.ContentLength64 = buffer.Length;
-                await response.OutputStream.WriteAsync(buffer, 0, buffer.Length, stoppingToken);
-                response.Close();
+                    _logger.LogError(ex, "Failed to answer a request");
+                    if (ex is not HttpListenerException)
+                    {
+                        response.StatusCode = (int)HttpStatusCode.InternalServerError;
+                    }
+                    response.Abort();
+                }
 
                 await Task.Delay(1000, stoppingToken);
             }
