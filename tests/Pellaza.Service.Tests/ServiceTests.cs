@@ -23,30 +23,23 @@ namespace Pellaza.Service.Tests
             try
             {
                 using var client = new HttpClient();
-                for (var attempt = 0; dropFirst; attempt++)
-                {
-                    try
-                    {
-                        // A client that sends its request and resets the connection before the answer.
-                        using var dropped = new TcpClient();
-                        await dropped.ConnectAsync("localhost", 12180);
-                        await dropped.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
-                        dropped.LingerState = new LingerOption(true, 0);
-                        dropFirst = false;
-                    }
-                    catch (SocketException) when (attempt < 100)
-                    {
-                        await Task.Delay(200);
-                    }
-                }
                 for (var attempt = 0; ; attempt++)
                 {
                     try
                     {
+                        if (dropFirst)
+                        {
+                            // A client that sends its request and resets the connection before the answer.
+                            using var dropped = new TcpClient();
+                            await dropped.ConnectAsync("localhost", 12180);
+                            await dropped.GetStream().WriteAsync(Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+                            dropped.LingerState = new LingerOption(true, 0);
+                            dropFirst = false;
+                        }
                         var response = await client.GetAsync("http://localhost:12180/");
                         return (response, JObject.Parse(await response.Content.ReadAsStringAsync()));
                     }
-                    catch (HttpRequestException) when (attempt < 100)
+                    catch (Exception e) when (e is HttpRequestException or SocketException && attempt < 100)
                     {
                         await Task.Delay(200);
                     }
