@@ -9,18 +9,16 @@ namespace Pellaza.Service
         {
             try
             {
-                var networks = NativeWifi.EnumerateAvailableNetworkGroups()
+                return NativeWifi.EnumerateAvailableNetworkGroups()
                     .SelectMany(g => g.BssNetworks)
                     .Select(n => new { 
                         ssid = n.Ssid.ToString(), 
                         bssid = n.Bssid.ToString(), 
-                        rssi = (int)n.Rssi 
+                        rssi = n.Rssi 
                     })
                     .OrderByDescending(n => n.rssi)
                     .Take(10)
                     .ToList();
-
-                return networks;
             }
             catch
             {
@@ -32,11 +30,9 @@ namespace Pellaza.Service
         {
             try
             {
-                var connected = NativeWifi.EnumerateConnectedNetworkSsids()
+                return NativeWifi.EnumerateConnectedNetworkSsids()
                     .Select(s => new { ssid = s.ToString() })
                     .FirstOrDefault();
-
-                return connected;
             }
             catch
             {
